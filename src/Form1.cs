@@ -161,6 +161,9 @@ namespace wfupdater
 				Thread.Sleep(200);
 				if (md5get("AeroGen.md5") != md5sum(app))
 				{
+					if (File.Exists(app)) {
+						File.Delete(app);
+					}
 					count += 1;
 					Thread.Sleep(1000);
 					if (count == 10)
