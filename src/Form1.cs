@@ -19,6 +19,7 @@ namespace wfupdater
 		public Form1()
 		{
 			InitializeComponent();
+			website = Environment.GetEnvironmentVariable("WFUPDATER_WEBSITE") ?? website;
 			libraries = new List<string>();
 			libraries.Add("Qt5Core");
 			libraries.Add("libwinpthread-1");
