@@ -7,7 +7,7 @@ host=http://127.0.0.1:$port/
 Xvfb -displayfd 3 -screen 0 800x600x24 3> "$work/display" 2> /dev/null & xvfb=$!
 bash "$root/stubs/host.sh" "$port" > /dev/null 2>&1 & server=$!
 trap 'kill $xvfb $server; rm -rf "$work"' EXIT
-until [ -s "$work/display" ] && curl -sf "$host" > /dev/null; do sleep 0.2; done
+for i in $(seq 150); do [ -s "$work/display" ] && curl -sf "$host" > /dev/null && break; sleep 0.2; done
 export DISPLAY=:$(cat "$work/display")
 passed=0 failed=0
 
