@@ -53,6 +53,7 @@ namespace wfupdater
 		private void Form1_Shown(object sender, EventArgs e)
 		{
 			Thread oThread = new Thread(new ThreadStart(this.Start));
+			oThread.IsBackground = true;
 			oThread.Start();
 		}
 		

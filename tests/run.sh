@@ -30,6 +30,29 @@ check() {
 	if "${@:2}"; then passed=$((passed + 1)); echo "ok: $1"; else failed=$((failed + 1)); echo "FAILED: $1"; fi
 }
 
+# Waits up to 50 s for a visible window named $1 and prints its id.
+window() {
+	for i in $(seq 100); do
+		xdotool search --onlyvisible --name "$1" | head -1 | grep . && return
+		sleep 0.5
+	done
+}
+
+# Asks window $1 to close, as a window manager does when a person closes it (WM_DELETE_WINDOW).
+close() {
+	python3 - "$1" <<'PY'
+import ctypes, sys
+x = ctypes.CDLL('libX11.so.6')
+x.XOpenDisplay.restype = ctypes.c_void_p
+display = ctypes.c_void_p(x.XOpenDisplay(None))
+window = int(sys.argv[1])
+# A ClientMessage laid out in the 24 longs of an XEvent: type, serial, send_event, display, window, message_type, format, data.
+event = (ctypes.c_long * 24)(33, 0, 0, 0, window, x.XInternAtom(display, b'WM_PROTOCOLS', 0), 32, x.XInternAtom(display, b'WM_DELETE_WINDOW', 0))
+x.XSendEvent(display, ctypes.c_ulong(window), 0, 0, event)
+x.XFlush(display)
+PY
+}
+
 ran() {
 	grep -q "Stand-in application ran." "$work/$1.out"
 }
@@ -43,11 +66,7 @@ check "empty folder: application launched" ran empty
 
 mkdir "$work/unreachable"
 start unreachable http://127.0.0.1:1/
-for i in $(seq 100); do
-	button=$(xdotool search --onlyvisible --name '^OK$' | head -1)
-	[ -n "$button" ] && break
-	sleep 0.5
-done
+button=$(window '^OK$')
 check "host unreachable: error dialog shown" [ -n "$button" ]
 xdotool mousemove --window "$button" 5 5 click 1
 wait $updater
@@ -61,6 +80,12 @@ start outdated "$host"
 wait $updater
 check "damaged library and outdated application: replaced" all_from_host outdated
 check "damaged library and outdated application: application launched" ran outdated
+
+mkdir "$work/closed"
+start closed "$host"
+close "$(window '^AeroGen updater$')"
+wait $updater
+check "window closed while updating: updater exits without error" [ $? = 0 ]
 
 echo "$passed passed, $failed failed"
 [ $failed = 0 ]
