@@ -92,7 +92,7 @@ namespace wfupdater
 						if (count == 10)
 						{
 							MessageBox.Show("Error checking libraries!");
-							Close();
+							Invoke(new MethodInvoker(Close));
 							return;
 						}
 					} else break;
@@ -108,7 +108,7 @@ namespace wfupdater
 				if (count == 10)
 				{
 					MessageBox.Show("Error create platforms directory!");
-					Close();
+					Invoke(new MethodInvoker(Close));
 					return;
 				}
 			}
@@ -139,7 +139,7 @@ namespace wfupdater
 					if (count == 10)
 					{
 						MessageBox.Show("Error checking libraries!");
-						Close();
+						Invoke(new MethodInvoker(Close));
 						return;
 					}
 				} else break;
@@ -171,7 +171,7 @@ namespace wfupdater
 					if (count == 10)
 					{
 						MessageBox.Show("Error checking " + app + "!");
-						Close();
+						Invoke(new MethodInvoker(Close));
 						return;
 					}
 				} else break;
@@ -189,7 +189,7 @@ namespace wfupdater
 				Thread.Sleep(2000);
 			}
 			else MessageBox.Show(app + " not found!");
-			Close();
+			Invoke(new MethodInvoker(Close));
 		}
 
 		private string md5sum(string filename) {
