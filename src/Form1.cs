@@ -67,18 +67,14 @@ namespace wfupdater
 				label2.Text = "Download files ...";
 			}));
 			count = 0;
-			MethodInvoker m1 = null;
-			MethodInvoker m2 = null;
-			MethodInvoker m3 = null;
-			MethodInvoker m4 = null;
 			for (int i = 0; i < libraries.Count; i++) {
 				count = 0;
-				label1.Invoke(m1 ?? (m1 = () => this.label1.Text = "Progress: " + (i + 1) + " / " + mcount));
-				label2.Invoke(m2 ?? (m2 = () => this.label2.Text = "Check: " + this.libraries[i] + ".dll ..."));
+				label1.Invoke(new MethodInvoker(() => label1.Text = "Progress: " + (i + 1) + " / " + mcount));
+				label2.Invoke(new MethodInvoker(() => label2.Text = "Check: " + libraries[i] + ".dll ..."));
 				do {
 					if (!File.Exists(libraries[i] + ".dll"))
 					{
-						label2.Invoke(m3 ?? (m3 = () => this.label2.Text = "Download: " + this.libraries[i] + ".dll ..."));
+						label2.Invoke(new MethodInvoker(() => label2.Text = "Download: " + libraries[i] + ".dll ..."));
 						DownloadFiles(libraries[i] + ".dll");
 					}
 					Thread.Sleep(200);
@@ -97,7 +93,7 @@ namespace wfupdater
 						}
 					} else break;
 				} while (true);
-				progressBar1.Invoke(m4 ?? (m4 = () => this.progressBar1.Value = i + 1));
+				progressBar1.Invoke(new MethodInvoker(() => progressBar1.Value = i + 1));
 			}
 		
 			count = 0;
